@@ -47,8 +47,7 @@ namespace Agilent.B1500.Instrumentation.Bus.Tests
         public void ClearAndCommandAreSentOnlyForDcl(string expected, params string[] clearAndCommand)
         {
             string device = Device("16\n");
-            string[] args = new string[] { device, "16", "0", "1", "1" };
-            Assert.Equal(0, Run([.. args, .. clearAndCommand]));
+            Assert.Equal(0, Run([device, "16", "0", "1", "1", .. clearAndCommand]));
             Assert.Equal(expected, File.ReadAllText(device));
         }
 

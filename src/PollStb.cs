@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using Agilent.B1500.Instrumentation.Bus.ServiceInterface;
 using System.IO;
 using System.Threading;
@@ -51,9 +52,10 @@ namespace Agilent.B1500.Instrumentation.Bus.Utilities
             Thread.Sleep(delay);
             // Each pass subtracts interval from the remaining grace, so the defaults of 600 s
             // grace and 1 s interval allow 600 polls. The time spent opening the device and
-            // reading the status is not counted. A zero or negative grace skips the loop and
-            // throws at once.
-            for (; grace > TimeSpan.Zero; grace -= interval)
+            // reading the status is not counted, unless the interval is zero: then the time each
+            // pass took is subtracted. A zero or negative grace skips the loop and throws at once.
+            Stopwatch pass = Stopwatch.StartNew();
+            for (; grace > TimeSpan.Zero; grace -= interval > TimeSpan.Zero ? interval : pass.Elapsed, pass.Restart())
             {
                 try
                 {
@@ -106,7 +108,8 @@ namespace Agilent.B1500.Instrumentation.Bus.Utilities
             GenericException lastException = null;
 
             Thread.Sleep(delay);
-            for (; grace > TimeSpan.Zero; grace -= interval)
+            Stopwatch pass = Stopwatch.StartNew();
+            for (; grace > TimeSpan.Zero; grace -= interval > TimeSpan.Zero ? interval : pass.Elapsed, pass.Restart())
             {
                 try
                 {

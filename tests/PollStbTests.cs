@@ -31,12 +31,13 @@ namespace Agilent.B1500.Instrumentation.Bus.Tests
         [Theory]
         [InlineData("POLL")]
         [InlineData("dcl")]
-        public void WantedBitReturnsZeroAndOtherBitsTimeOutWithTheStatus(string mode)
+        public async Task WantedBitReturnsZeroAndOtherBitsTimeOutWithTheStatusEvenAtZeroInterval(string mode)
         {
             Assert.Equal(0, Run(Device("17\n"), "16", "0", "1", "1", mode));
 
             string device = Device("1\n");
-            IOException ex = Assert.Throws<IOException>(() => Run(device, "16", "0", "1", "1", mode));
+            IOException ex = await Assert.ThrowsAsync<IOException>(
+                () => Task.Run(() => Run(device, "16", "0", "0", "1", mode)).WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.Equal(device + ": stb(1)", ex.Message);
         }
 
